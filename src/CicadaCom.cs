@@ -187,7 +187,8 @@ namespace TesterCicada
 			m_ipAddresses = null;
 			int numberPings = 5;
 			timeMs = 100;
-			ipRoot = "169.254.222.";
+			// The link-local root can be set through TESTER_IP_ROOT, e.g. "127.0.0." for a local test.
+			ipRoot = Environment.GetEnvironmentVariable("TESTER_IP_ROOT") ?? "169.254.222.";
 			int romRootNumber = 2;
 			TesterConnectInfo[] tsArray = new TesterConnectInfo[maximumTS];
 			// search valid IP addresses in the link-local range
@@ -942,6 +943,33 @@ namespace TesterCicada
 				}
 			}
 			return m_connected;
+		}
+
+		/// <summary>
+		/// Open a Ssh session to the tester on port 22 and start its shell
+		/// </summary>
+		/// <param name="ssh">Receives the Ssh client</param>
+		/// <param name="conn">Receives the connection state, once connected</param>
+		/// <param name="shell">Receives the shell, once connected</param>
+		/// <param name="ip">Tester IP address</param>
+		/// <returns>True when connected</returns>
+		[return: MarshalAs(UnmanagedType.U1)]
+		protected static bool SshConnect(ref Ssh ssh, ref SshConnectionState conn, ref Shell shell, string ip)
+		{
+			ssh = new Ssh();
+			ssh.Timeout = m_timeout;
+			ssh.Connect(ip, 22);
+			// The private key is used where one was given, else the password.
+			if (!string.IsNullOrEmpty(m_privateKey)) {
+				ssh.LoginWithKey(m_name, m_privateKey);
+			} else {
+				ssh.Login(m_name, m_password);
+			}
+			conn = ssh.GetConnectionState();
+			if (conn.Connected) {
+				shell = ssh.StartShell();
+			}
+			return conn.Connected;
 		}
 
 		/// <summary>

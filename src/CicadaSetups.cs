@@ -22,6 +22,36 @@ namespace TesterCicada
 
         }
 
+        // open the setups on new, zeroed native settings
+        public unsafe override void Open()
+        {
+            base.Open();
+            if (m_pSettings == null)
+            {
+                m_pSettings = (Cicada.InstrumentSettings*)Marshal.AllocHGlobal(sizeof(Cicada.InstrumentSettings));
+                *m_pSettings = new Cicada.InstrumentSettings();
+            }
+        }
+
+        // close the setups and free the native settings with their string buffers
+        public unsafe override void Close()
+        {
+            var settings = m_pSettings;
+            if (settings != null)
+            {
+                m_pSettings = null;
+                NativeString.Free(&settings->m_cComment);
+                NativeString.Free(&settings->m_cComment2);
+                NativeString.Free(&settings->m_cComment3);
+                NativeString.Free(&settings->m_cTemplateResult);
+                NativeString.Free(&settings->m_cTemplateResultExperiment);
+                NativeString.Free(&settings->m_cDevice);
+                NativeString.Free(&settings->m_cDUT);
+                NativeModule.delete(settings, (uint)sizeof(Cicada.InstrumentSettings));
+            }
+            base.Close();
+        }
+
         /// <summary>
         /// Closes the native settings through Close; Dispose(true) is the only caller shown, so a
         /// finalizer path never reaches it.

@@ -526,6 +526,30 @@ namespace TesterCicada
             }
         }
 
+        /// <summary>
+        /// Builds the import group from the files of up to QueueRecSize() records and reads it,
+        /// so ReadTestRecord finds them. Keys outside the summaries are left out.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public virtual bool QueueRecords(RecordAccessKey[] recordKeys)
+        {
+            FileCopyGroup group = new FileCopyGroup();
+            for (int i = 0; recordKeys != null && m_cSummaries != null && i < recordKeys.Length && i < QueueRecSize(); i++)
+            {
+                int recordIndex = recordKeys[i].RecordIndex;
+                if (recordIndex >= 0 && recordIndex < m_cSummaries.Count)
+                {
+                    group.AddFile(s_basePath + m_cSummaries[recordIndex].fileName);
+                }
+            }
+            if (group.m_fileList == null)
+            {
+                return false;
+            }
+            m_importGroup = group;
+            return ReadFileGroup(group);
+        }
+
         public virtual int QueueMemSize()
         {
             return 0;

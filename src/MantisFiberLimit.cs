@@ -91,6 +91,21 @@ namespace TesterCicada
             return "";
         }
 
+        /// <summary>
+        /// One wavelength view for each native value of the limit, in native order.
+        /// </summary>
+        private unsafe void ParseWavelengthLimits()
+        {
+            Cicada.FiberLimit* limit = this.m_pMantisFibLim;
+            if (limit != null)
+            {
+                for (Cicada.FiberLimitValues* values = limit->Values; values < limit->ValuesEnd; values++)
+                {
+                    this.m_wlLimits.Add(new MantisWavelengthLimit(values));
+                }
+            }
+        }
+
         public int GetWavelengthCount()
         {
             return this.m_wlLimits.Count;

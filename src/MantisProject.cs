@@ -22,6 +22,15 @@ namespace TesterCicada
         }
 
         /// <summary>
+        /// Wraps an existing native project core; the pointer is not owned and must outlive this
+        /// object.
+        /// </summary>
+        public unsafe MantisProject(Project.Core* pCore)
+        {
+            this.m_pCore = pCore;
+        }
+
+        /// <summary>
         /// Returns an empty string when no native core is attached, never null.
         /// </summary>
         public virtual unsafe string GetProjectName()

@@ -74,6 +74,46 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe uint GetWireColor(Cicada.WireMapData* data, Pin pin, CableEnd end);
 
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe Cicada.FiberOtdrPlot* GetOtdrPlot(Cicada.FiberOtdrPlots* plots, int wavelength);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe int GetSr4731EventCount(Cicada.FiberSr4731* sr);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe Cicada.FiberOtdrEvent* GetSr4731Event(Cicada.FiberSr4731* sr, uint index);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static extern unsafe bool IsPinVisible(MantisWiremap* wiremap, Pin pin);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe float GetPinY(MantisWiremap* wiremap, Pin pin);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe Pin GetPairRingPin(MantisWiremap* wiremap, Cicada.WirePair pair);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe Pin GetPairTipPin(MantisWiremap* wiremap, Cicada.WirePair pair);
+
+    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern unsafe Cicada.TrunkResultsPerFiber* GetEmptyTrunkResults();
+
+    // Unlock state of the access dialog
+    private static bool _unlocked;
+    private static long _unlockedAtTicks;
+    private static int _accessLevel = 1;
+    private static bool _unlockRequested;
+    private static bool _pinAccepted;
+
     private static unsafe void* ReadPointer(void* instance, int offset) => *(void**)((byte*)instance + offset);
 
     private static unsafe void WritePointer(void* instance, int offset, void* value) => *(void**)((byte*)instance + offset) = value;

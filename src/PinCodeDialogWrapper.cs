@@ -7,6 +7,20 @@ namespace TesterCicada
 {
     public partial class PinCodeDialogWrapper
     {
+        private static bool pinVerified;
+        private static bool isLockedOut;
+        private static int remainingAttempts = 3;
+        private static bool hasMadeAttempt;
+        private static long lockoutStartTime;
+
+        /// <summary>
+        /// Locked out, and under 60 seconds since lockoutStartTime.
+        /// </summary>
+        private static bool IsInLockout()
+        {
+            return isLockedOut && new TimeSpan(DateTime.Now.Ticks - lockoutStartTime).TotalSeconds < 60d;
+        }
+
         /// <summary>
         /// Marshalled as a single byte so native callers read a one-byte boolean rather than a
         /// four-byte BOOL.
@@ -55,9 +69,9 @@ namespace TesterCicada
                 pinForm.StartPosition = FormStartPosition.CenterParent;
                 pinForm.MaximizeBox = false;
                 pinForm.MinimizeBox = false;
-                // Form_FormClosing is attached to every new form, because a form is rebuilt on
+                // PinForm_FormClosing is attached to every new form, because a form is rebuilt on
                 // each pass.
-                pinForm.FormClosing += new FormClosingEventHandler(Form_FormClosing);
+                pinForm.FormClosing += new FormClosingEventHandler(Module1.PinForm_FormClosing);
                 
                 Label label = new Label();
                 label.Text = "Enter PIN (4-6 digits):";
@@ -138,7 +152,7 @@ namespace TesterCicada
                 textBox.TextChanged += (sender, e) =>
                 {
                     // Enable OK if length is valid
-                    okButton.Enabled = IsValidPin(textBox.Text);
+                    okButton.Enabled = Module1.IsValidPin(textBox.Text);
                 };
                 
                 // Prevent non-numeric input
@@ -159,7 +173,7 @@ namespace TesterCicada
                 if (result == DialogResult.OK)
                 {
                     // Validate correct length (fallback verification)
-                    if (IsValidPin(textBox.Text))
+                    if (Module1.IsValidPin(textBox.Text))
                     {
                         // Validate PIN
                         string CorrectPin = "6677";
