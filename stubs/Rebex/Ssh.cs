@@ -159,31 +159,24 @@ namespace Rebex.Net
 
         public void GetFile(string remotePath, Stream output)
         {
-            ScpClient copier = Session.Copier(Timeout);
-            EventHandler<Renci.SshNet.Common.ScpDownloadEventArgs> progress = (s, e) => Report(e.Downloaded, e.Downloaded == e.Size);
-            copier.Downloading += progress;
-            try
-            {
-                copier.Download(remotePath, output);
-            }
-            catch (Renci.SshNet.Common.ScpException e)
-            {
-                throw new ScpException(e.Message, e);
-            }
-            finally
-            {
-                copier.Downloading -= progress;
-            }
+            Transfer(copier => copier.Download(remotePath, output));
         }
 
         public void PutFile(Stream input, string remotePath)
         {
+            Transfer(copier => copier.Upload(input, remotePath));
+        }
+
+        private void Transfer(Action<ScpClient> copy)
+        {
             ScpClient copier = Session.Copier(Timeout);
-            EventHandler<Renci.SshNet.Common.ScpUploadEventArgs> progress = (s, e) => Report(e.Uploaded, e.Uploaded == e.Size);
-            copier.Uploading += progress;
+            EventHandler<Renci.SshNet.Common.ScpDownloadEventArgs> down = (s, e) => Report(e.Downloaded, e.Downloaded == e.Size);
+            EventHandler<Renci.SshNet.Common.ScpUploadEventArgs> up = (s, e) => Report(e.Uploaded, e.Uploaded == e.Size);
+            copier.Downloading += down;
+            copier.Uploading += up;
             try
             {
-                copier.Upload(input, remotePath);
+                copy(copier);
             }
             catch (Renci.SshNet.Common.ScpException e)
             {
@@ -191,7 +184,8 @@ namespace Rebex.Net
             }
             finally
             {
-                copier.Uploading -= progress;
+                copier.Downloading -= down;
+                copier.Uploading -= up;
             }
         }
 
