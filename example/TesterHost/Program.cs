@@ -15,7 +15,7 @@ namespace TesterHost
     public static class Program
     {
         private const string Usage = @"usage: TesterHost COMMAND [ARGS]
-  find                          discover instruments
+  find [IP]                     discover instruments (IP: a known address, pinged first)
   lock IP on|off                lock or unlock the screen
   cmd IP TEXT | quick IP TEXT   run an instrument command (quick: first line)
   dir IP PATH | rm IP PATH | mkdir IP PATH
@@ -68,6 +68,7 @@ TESTER_PIN_PREFIX, when set, is given to SetPinCode before every file command.";
                 com.SetUserCred(Environment.GetEnvironmentVariable("TESTER_USER"), Environment.GetEnvironmentVariable("TESTER_PASSWORD"), null, null);
                 if (a[0] == "find")
                 {
+                    com.SetIp(a.Length > 1 ? a[1] : null);
                     return Find(com);
                 }
                 ITester tester = com;

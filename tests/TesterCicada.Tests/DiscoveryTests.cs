@@ -6,7 +6,7 @@ namespace TesterCicada.Tests
 {
     public class DiscoveryTests
     {
-        private static TesterConnectInfo[] Find(string root)
+        private static TesterConnectInfo[] Find(string root, Action<MantisCom> found = null, string knownIp = null)
         {
             string saved = Environment.GetEnvironmentVariable("TESTER_IP_ROOT");
             Environment.SetEnvironmentVariable("TESTER_IP_ROOT", root);
@@ -15,7 +15,10 @@ namespace TesterCicada.Tests
                 using (MantisCom com = new MantisCom())
                 {
                     com.SetUserCred("cicada", "cicada", null, null);
-                    return com.FindAttachedTesters();
+                    com.SetIp(knownIp);
+                    TesterConnectInfo[] testers = com.FindAttachedTesters();
+                    found?.Invoke(com);
+                    return testers;
                 }
             }
             finally
@@ -40,6 +43,18 @@ namespace TesterCicada.Tests
             Assert.Equal(TesterModel.Dragonfly2, second.Model);
             Assert.Equal("v2", second.Context);
             Assert.False(second.Main);
+        }
+
+        [Fact]
+        public void StaysConnectedToTheOnlyInstrumentFound()
+        {
+            // Host names with an empty label fail to resolve on this machine, so only the known
+            // address answers.
+            string reply = null;
+            TesterConnectInfo[] found = Find("unreachable..", com => reply = com.SendCommand("sysinfo"), Instrument.Second);
+
+            Assert.Equal("D71302", Assert.Single(found).SerialNumber);
+            Assert.Contains("\"serial_number\":\"D71302\"", reply);
         }
 
         [Fact]
