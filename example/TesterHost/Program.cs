@@ -92,7 +92,7 @@ TESTER_PIN_PREFIX, when set, is given to SetPinCode before every file command.";
                         {
                             Console.WriteLine("{0,10} {1}", e.fileSize, e.name);
                         }
-                        return entries != null;
+                        return Print("entries", entries != null);
                     case "put": return Print("written", util.WriteFileToTester(a[2], a[3]));
                     case "get": return Print("read", util.ReadFileFromTester(a[2], a[3]));
                     case "rm": return Print("deleted", util.DeleteFile(a[2]));
@@ -101,11 +101,12 @@ TESTER_PIN_PREFIX, when set, is given to SetPinCode before every file command.";
                     case "settings-put": return Print("updated", util.UpdateSettings(File.ReadAllBytes(a[2])));
                     case "settings-get": return Save(util.RetrieveSettings(), a[2]);
                     case "ids":
-                        foreach (string name in util.GetCableIDListFolders() ?? new string[0])
+                        string[] lists = util.GetCableIDListFolders();
+                        foreach (string name in lists ?? new string[0])
                         {
                             Console.WriteLine(name);
                         }
-                        return true;
+                        return Print("lists", lists != null);
                     case "ids-put":
                         return Print("updated", util.UpdateCableIDList(new CableIDList { listName = a[2], cableIDs = File.ReadAllLines(a[3]) }));
                     case "ids-has": return Print("exists", util.DoesIDListExist(new CableIDList { listName = a[2] }));
