@@ -2,7 +2,6 @@
 // handing on to SSH.NET. A session is one SSH.NET connection for commands plus, once a copy is
 // asked for, one SCP connection that every Scp bound to the session shares.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Renci.SshNet;

@@ -13,7 +13,7 @@ namespace TesterCicada.Tests
     /// </summary>
     public class PinTests : IDisposable
     {
-        private readonly Queue<Func<Form, bool>> m_steps = new Queue<Func<Form, bool>>();
+        private readonly Queue<Action<Form>> m_steps = new Queue<Action<Form>>();
         private readonly List<string> m_seen = new List<string>();
 
         public PinTests()
@@ -72,7 +72,6 @@ namespace TesterCicada.Tests
             {
                 PinBox(form).Text = pin;
                 Button(form, "OK").PerformClick();
-                return true;
             });
         }
 
@@ -81,7 +80,6 @@ namespace TesterCicada.Tests
             m_steps.Enqueue(form =>
             {
                 form.Close();
-                return true;
             });
         }
 
@@ -104,7 +102,6 @@ namespace TesterCicada.Tests
                 enabled[3] = ok.Enabled;
                 typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { letter });
                 Button(form, "Cancel").PerformClick();
-                return true;
             });
 
             Assert.Equal(DialogResult.Cancel, Run());
@@ -125,7 +122,7 @@ namespace TesterCicada.Tests
             Dismiss();
             Enter("4444");
             Dismiss();
-            m_steps.Enqueue(form => { Button(form, "Cancel").PerformClick(); return true; });
+            m_steps.Enqueue(form => Button(form, "Cancel").PerformClick());
 
             Assert.Equal(DialogResult.Cancel, Run());
             Assert.Equal(new[] { "PIN Code", "Error", "PIN Code", "Error", "PIN Code", "Product Unavailable", "PIN Code", "Product Unavailable", "PIN Code" }, m_seen);
