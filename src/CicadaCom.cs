@@ -51,9 +51,11 @@ namespace TesterCicada
 			m_shell = null;
 			m_scp = null;
 			m_updateProgress = null;
-			// m_mutex is static, so each new instance replaces the mutex used by FileReadDone for
-			// all instances.
-			m_mutex = new Mutex();
+			// m_mutex is static and shared by all instances, so it is created once and a new
+			// instance never replaces the mutex that FileReadDone is holding.
+			if (m_mutex == null) {
+				m_mutex = new Mutex();
+			}
 		}
 
 		~CicadaCom()
@@ -244,9 +246,9 @@ namespace TesterCicada
 					ssh = null;
 					shell = null;
 					// Each reachable address gets its own temporary SSH connection. m_connected is
-					// overwritten on every pass.
-					m_connected = SshConnect(ref ssh, ref conn, ref shell, ipAddress);
-					if (m_connected) {
+					// left to the current session, and set only when this one becomes it.
+					bool connected = SshConnect(ref ssh, ref conn, ref shell, ipAddress);
+					if (connected) {
 						sInfo = null;
 						if (shell != null) {
 							shell.SendCommand("sysinfo");
@@ -326,6 +328,8 @@ namespace TesterCicada
 						// one instead of being closed. tsArray[0] may be null if sysinfo could not
 						// be parsed.
 						if (ipCount == 1) {
+							// A session already open is closed before this one replaces it.
+							Close();
 							m_connectedTester = tsArray[0];
 							m_connected = true;
 							m_ssh = ssh;
@@ -350,6 +354,13 @@ namespace TesterCicada
 					// are not logged.
 					if (conn != null) {
 						ExceptionMsg(e, "CicadaCom FindAttachedTesters");
+						// The temporary connection is closed as it would be after a normal pass.
+						if (ssh != m_ssh) {
+							ssh.Disconnect();
+							if (shell != null) {
+								shell.Close();
+							}
+						}
 					}
 				}
 			}
@@ -528,11 +539,12 @@ namespace TesterCicada
 							listContent = listContent.Substring(nLine + 1);
 
 							// Lines of 50 characters or fewer, such as the "total" header, are
-							// skipped. The first 35 characters of each listing line are dropped so
-							// the size is the first field left. This relies on the fixed column
-							// layout of the ls output.
+							// skipped. The first four columns of each listing line (mode, links,
+							// owner and group) are dropped so the size is the first field left,
+							// whatever the width of each column.
 							if (fileLines != null && fileLines.Length > 50) {
-								fileLines = fileLines.Substring(35);
+								string[] columns = fileLines.Split(new char[] { ' ' }, 5, StringSplitOptions.RemoveEmptyEntries);
+								fileLines = columns.Length == 5 ? columns[4] : null;
 								if (fileLines != null) {
 									// remove white space at the start
 									fileLines = fileLines.TrimStart();
@@ -540,8 +552,10 @@ namespace TesterCicada
 									if (fileLines != null) {
 										int fileNumberEnd = fileLines.IndexOf(" ");
 										if (fileNumberEnd >= 0) {
-											// number before first space is file size
-											int size = int.Parse(fileLines.Substring(0, fileNumberEnd));
+											// number before first space is file size; a size that an int
+											// cannot hold (2 GB and over) leaves the file out
+											int size;
+											if (!int.TryParse(fileLines.Substring(0, fileNumberEnd), out size)) continue;
 											fileSizeList.Add(size);
 											int filenameStart = fileLines.IndexOf("\"");
 											if (filenameStart >= 0) {
@@ -635,15 +649,16 @@ namespace TesterCicada
 			FileStream fs;
 			byte[] data;
 			bool writeSuccess = false;
-			fs = new FileStream(pcPath, FileMode.Open, FileAccess.Read);
-			// An empty local file is not sent and gives false. The FileStream is closed only on
-			// this path.
-			if (fs != null && fs.Length > 0) {
-				data = new byte[fs.Length];
-				fs.Read(data, 0, (int)fs.Length);
-				fs.Close();
-				MemoryStream memoryStream = new MemoryStream(data);
-				writeSuccess = WriteMemory(memoryStream, testerPath, null);
+			// An empty local file is not sent and gives false. The FileStream is closed on every
+			// path, a failed read included.
+			using (fs = new FileStream(pcPath, FileMode.Open, FileAccess.Read)) {
+				if (fs != null && fs.Length > 0) {
+					data = new byte[fs.Length];
+					fs.Read(data, 0, (int)fs.Length);
+					fs.Close();
+					MemoryStream memoryStream = new MemoryStream(data);
+					writeSuccess = WriteMemory(memoryStream, testerPath, null);
+				}
 			}
 			return writeSuccess;
 		}
@@ -719,11 +734,13 @@ namespace TesterCicada
 			data = ReadMemory(testerPath);
 			if (data != null && data.Length > 0) {
 				// Nothing is written, and no file is created, when the read returned no data.
-				fs = new FileStream(pcPath, FileMode.Create, FileAccess.Write);
-				if (fs != null) {
-					fileSuccess = true;
-					fs.Write(data, 0, data.Length);
-					fs.Close();
+				// The FileStream is closed even when the write fails.
+				using (fs = new FileStream(pcPath, FileMode.Create, FileAccess.Write)) {
+					if (fs != null) {
+						fileSuccess = true;
+						fs.Write(data, 0, data.Length);
+						fs.Close();
+					}
 				}
 			}
 			return fileSuccess;
@@ -857,7 +874,8 @@ namespace TesterCicada
 							}
 						}
 						return fileGroup.GroupFinished();
-					} catch (Exception) {
+					} catch (Exception e) {
+						ExceptionMsg(e, "CicadaCom ReadFileGroup");
 					}
 				}
 			}

@@ -174,11 +174,13 @@ namespace TesterCicada
                         // is deleted first. Two reads running at once would overwrite each other's
                         // file.
                         File.Delete(tempPath);
-                        Fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write);
-                        if (Fs != null)
+                        using (Fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
                         {
-                            Fs.Write(masterDb, 0, masterDb.Length);
-                            Fs.Close();
+                            if (Fs != null)
+                            {
+                                Fs.Write(masterDb, 0, masterDb.Length);
+                                Fs.Close();
+                            }
                         }
 
                         SQLiteTbl.DbStat rv = master.Open(tempPath);
@@ -207,9 +209,9 @@ namespace TesterCicada
                             }
                         }
                     }
-                    catch (System.Exception /*e*/ )
+                    catch (System.Exception e)
                     {
-                        // Error
+                        Log.ExceptionMsg(e, "MantisCom GetRecordCount " + s_masterName);
                     }
 
                     // Close and delete run after the try block as well, so a failed open or read
@@ -267,11 +269,13 @@ namespace TesterCicada
                             try
                             {
                                 File.Delete(tempPath);
-                                Fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write);
-                                if (Fs != null)
+                                using (Fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
                                 {
-                                    Fs.Write(projDb, 0, projDb.Length);
-                                    Fs.Close();
+                                    if (Fs != null)
+                                    {
+                                        Fs.Write(projDb, 0, projDb.Length);
+                                        Fs.Close();
+                                    }
                                 }
 
                                 SQLiteTbl.DbStat rv = proj.Open(tempPath);
@@ -326,8 +330,9 @@ namespace TesterCicada
                                     }
                                 }
                             }
-                            catch (System.Exception /*e*/ )
+                            catch (System.Exception e)
                             {
+                                Log.ExceptionMsg(e, "MantisCom GetRecordCount " + testerID + "/" + s_projName);
                             }
                             proj.Close();
                             File.Delete(tempPath);
@@ -335,7 +340,7 @@ namespace TesterCicada
                     }
                 }
                 // Returns the number of summaries from all projects combined. Projects that fail
-                // to read add nothing and raise no error.
+                // to read add nothing; an error while reading a database is logged.
                 return (m_cSummaries != null ? m_cSummaries.Count : 0);
             }
 
@@ -819,10 +824,10 @@ namespace TesterCicada
                     }
                 }
 
-                // This fallback treats a list that already exists as success. When cblIdList is
-                // null, the listName lookup here dereferences it.
+                // This fallback treats a list that already exists as success. A null list is
+                // never found there.
                 string[] listNames = this.GetCableIDListFolders();
-                if (listNames != null && (listNames.Length > 0) && (Array.IndexOf(listNames,
+                if (cblIdList != null && listNames != null && (listNames.Length > 0) && (Array.IndexOf(listNames,
                                                                             cblIdList.listName) >= 0))
                 {
                     return true;
@@ -1177,11 +1182,13 @@ namespace TesterCicada
                 try
                 {
                     File.Delete(tempPath);
-                    Fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write);
-                    if (Fs != null)
+                    using (Fs = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
                     {
-                        Fs.Write(masterDBFile, 0, masterDBFile.Length);
-                        Fs.Close();
+                        if (Fs != null)
+                        {
+                            Fs.Write(masterDBFile, 0, masterDBFile.Length);
+                            Fs.Close();
+                        }
                     }
 
                     SQLiteTbl.DbStat rv = master.Open(tempPath);
@@ -1201,8 +1208,9 @@ namespace TesterCicada
                         }
                     }
                 }
-                catch (System.Exception /*e*/ )
+                catch (System.Exception e)
                 {
+                    Log.ExceptionMsg(e, "MantisCom GetProjectNames");
                 }
 
                 master.Close();

@@ -493,6 +493,7 @@ internal partial class Module1
             pen.DashStyle = DashStyle.Custom;
             graphics.DrawLine(pen, xOne, yOne, xTwo, yTwo);
         }
+        pen.Dispose();
     }
 
     /// <summary>
@@ -576,6 +577,7 @@ internal partial class Module1
             x = (float)(*FloatField(wiremap, 100) - (double)*FloatField(wiremap, 104) - 5d - labelSize.Width);
         }
         graphics.DrawString(label, font, Brushes.Black, x, y);
+        font.Dispose();
     }
 
     /// <summary>
@@ -594,6 +596,8 @@ internal partial class Module1
         format.LineAlignment = StringAlignment.Far;
         format.Alignment = StringAlignment.Center;
         graphics.DrawString(label, font, Brushes.Black, x, y, format);
+        font.Dispose();
+        format.Dispose();
     }
 
     /// <summary>

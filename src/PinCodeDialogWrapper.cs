@@ -94,9 +94,8 @@ namespace TesterCicada
                         attemptsText = string.Format("{0} attempts remaining", remainingAttempts);
                     }
                     errorLabel.Text = attemptsText;
-                    // The label is added hidden, so its text is not shown on the form as built
-                    // here.
-                    errorLabel.Visible = false;  // Hidden until validation
+                    // The label is shown only when it has the attempts text to show.
+                    errorLabel.Visible = attemptsText != null;
                     pinForm.Controls.Add(errorLabel);
                 }
                 
@@ -169,15 +168,18 @@ namespace TesterCicada
                 };
                 
                 DialogResult result = pinForm.ShowDialog();
+                // The PIN is taken before the form is released; the next pass builds a new form.
+                string enteredPin = textBox.Text;
+                pinForm.Dispose();
                 
                 if (result == DialogResult.OK)
                 {
                     // Validate correct length (fallback verification)
-                    if (Module1.IsValidPin(textBox.Text))
+                    if (Module1.IsValidPin(enteredPin))
                     {
                         // Validate PIN
-                        string CorrectPin = "6677";
-                        if (textBox.Text == CorrectPin)
+                        string CorrectPin = StringConstants.VALID_PIN;
+                        if (enteredPin == CorrectPin)
                         {
                             // Correct PIN - authenticate and reset counter
                             pinVerified = true;
@@ -308,6 +310,12 @@ namespace TesterCicada
             
             // Application proceeds to show PIN dialog after the lockout dialog closes
             lockoutDialog.ShowDialog();
+            // The timer is stopped with the dialog, closed early or not, and the font, the icon
+            // bitmap and the dialog are released.
+            countdownTimer.Dispose();
+            messageLabel.Font.Dispose();
+            icon.Image.Dispose();
+            lockoutDialog.Dispose();
             
             // Reset lockout state and allow retry
             isLockedOut = false;

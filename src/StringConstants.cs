@@ -46,9 +46,9 @@ namespace TesterCicada
         public static string LOCKOUT_REATTEMPTS => "Try again in {0} seconds";
 
         /// <summary>
-        /// Valid PIN code
+        /// Valid PIN code, from the TESTER_ACCESS_PIN setting; null, and no PIN valid, when unset
         /// </summary>
-        public static string VALID_PIN => "0000";
+        public static string VALID_PIN => Environment.GetEnvironmentVariable("TESTER_ACCESS_PIN");
 
         /// <summary>
         /// Show PIN option text

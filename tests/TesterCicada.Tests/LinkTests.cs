@@ -74,9 +74,15 @@ namespace TesterCicada.Tests
             File.WriteAllText(pc, "second, longer file\n");
             Assert.True(m_com.WriteFileToTester(pc, m_dir + "/on tester/b.txt"));
 
+            // A size of nine digits fills its column.
+            using (FileStream big = File.Create(m_dir + "/on tester/c.bin"))
+            {
+                big.SetLength(123456789);
+            }
+
             dirEntry[] entries = m_com.Dir(m_dir + "/on tester");
-            Assert.Equal(new[] { "a $HOME name.txt", "b.txt" }, entries.Select(e => e.name));
-            Assert.Equal(new[] { 11, 20 }, entries.Select(e => e.fileSize));
+            Assert.Equal(new[] { "a $HOME name.txt", "b.txt", "c.bin" }, entries.Select(e => e.name));
+            Assert.Equal(new[] { 11, 20, 123456789 }, entries.Select(e => e.fileSize));
 
             string back = Path.Combine(m_pc, "back.txt");
             Assert.True(m_com.ReadFileFromTester(m_dir + "/on tester/b.txt", back));
