@@ -721,7 +721,7 @@ namespace TesterCicada
 
                             // Copies the native bytes into a managed string before returning, so
                             // the result never depends on later native changes.
-                            System.String? result = new System.String(csz);
+                            string result = new string(csz);
                             // Keeps this object alive until the native read finishes, so Dispose
                             // cannot close the settings partway through.
                             GC.KeepAlive(this);
@@ -736,7 +736,7 @@ namespace TesterCicada
                                 csz = settings->m_cComment2._Getpval();
                             }
 
-                            System.String? result = new System.String(csz);
+                            string result = new string(csz);
                             GC.KeepAlive(this);
                             return result;
                         }
@@ -749,7 +749,7 @@ namespace TesterCicada
                                 csz = settings->m_cComment3._Getpval();
                             }
 
-                            System.String? result = new System.String(csz);
+                            string result = new string(csz);
                             GC.KeepAlive(this);
                             return result;
                         }
@@ -763,7 +763,7 @@ namespace TesterCicada
                             }
 
 
-                            System.String? result = new System.String(csz);
+                            string result = new string(csz);
                             GC.KeepAlive(this);
                             return result;
                         }
@@ -776,7 +776,7 @@ namespace TesterCicada
                                 csz = settings->m_cTemplateResultExperiment._Getpval();
                             }
 
-                            System.String? result = new System.String(csz);
+                            string result = new string(csz);
                             GC.KeepAlive(this);
                             return result;
                         }
@@ -789,7 +789,7 @@ namespace TesterCicada
                                 csz = settings->m_cDevice._Getpval();
                             }
 
-                            System.String? result = new System.String(csz);
+                            string result = new string(csz);
                             GC.KeepAlive(this);
                             return result;
                         }
@@ -802,7 +802,7 @@ namespace TesterCicada
                                 csz = settings->m_cDUT._Getpval();
                             }
 
-                            System.String? result = new System.String(csz);
+                            string result = new string(csz);
                             GC.KeepAlive(this);
                             return result;
                         }
@@ -853,22 +853,22 @@ namespace TesterCicada
                         var settings = m_pSettings;
 
                         // convert to C string
-                        System.IntPtr stringPtrr = Marshal.StringToHGlobalAnsi(stringValue);
+                        IntPtr stringPtr = Marshal.StringToHGlobalAnsi(stringValue);
                         // The ANSI copy is only read in the switch below, and the same pointer is
                         // freed after the switch.
-                        var LucarioEntry = (sbyte*)stringPtrr.ToPointer();
+                        var ansiValue = (sbyte*)stringPtr.ToPointer();
 
-                        switch ((int)type)
+                        switch (type)
                         {
-                            case (int)SetupType.SETUP_COMMENT:
+                            case SetupType.SETUP_COMMENT:
                             {
                                 // grab member
-                                var SZcCthingy = &settings->m_cComment;
-                                var pEnd = LucarioEntry;
+                                var nativeString = &settings->m_cComment;
+                                var pEnd = ansiValue;
 
                                 // Counts bytes up to the terminator. An empty string gives length
                                 // 0; for example, "Run 1" gives 5.
-                                if (*LucarioEntry != '\0')
+                                if (*ansiValue != '\0')
                                 {
                                     do
                                     {
@@ -876,21 +876,21 @@ namespace TesterCicada
                                     } while (*pEnd != '\0');
                                 }
 
-                                var charSize = (int)((sbyte*)pEnd - (sbyte*)LucarioEntry);
+                                var charSize = (int)(pEnd - ansiValue);
 
                                 // Passes an explicit length so the native string gets exactly
                                 // these bytes and no terminator.
-                                NativeString.Assign(SZcCthingy, LucarioEntry, (uint)charSize);
+                                NativeString.Assign(nativeString, ansiValue, (uint)charSize);
                                 break;
                             }
 
-                            case (int)SetupType.SETUP_COMMENT2:
+                            case SetupType.SETUP_COMMENT2:
                             {
                                 // grab member
-                                var SZcCthingy = &settings->m_cComment2;
-                                var pEnd = LucarioEntry;
+                                var nativeString = &settings->m_cComment2;
+                                var pEnd = ansiValue;
 
-                                if (*LucarioEntry != '\0')
+                                if (*ansiValue != '\0')
                                 {
                                     do
                                     {
@@ -898,19 +898,19 @@ namespace TesterCicada
                                     } while (*pEnd != '\0');
                                 }
 
-                                var charSize = (int)((sbyte*)pEnd - (sbyte*)LucarioEntry);
+                                var charSize = (int)(pEnd - ansiValue);
 
-                                NativeString.Assign(SZcCthingy, LucarioEntry, (uint)charSize);
+                                NativeString.Assign(nativeString, ansiValue, (uint)charSize);
                                 break;
                             }
 
-                            case (int)SetupType.SETUP_COMMENT3:
+                            case SetupType.SETUP_COMMENT3:
                             {
                                 // grab member
-                                var SZcCthingy = &settings->m_cComment3;
-                                var pEnd = LucarioEntry;
+                                var nativeString = &settings->m_cComment3;
+                                var pEnd = ansiValue;
 
-                                if (*LucarioEntry != '\0')
+                                if (*ansiValue != '\0')
                                 {
                                     do
                                     {
@@ -918,19 +918,19 @@ namespace TesterCicada
                                     } while (*pEnd != '\0');
                                 }
 
-                                var charSize = (int)((sbyte*)pEnd - (sbyte*)LucarioEntry);
+                                var charSize = (int)(pEnd - ansiValue);
 
-                                NativeString.Assign(SZcCthingy, LucarioEntry, (uint)charSize);
+                                NativeString.Assign(nativeString, ansiValue, (uint)charSize);
                                 break;
                             }
 
-                            case (int)SetupType.SETUP_DEF_RES_NAME:
+                            case SetupType.SETUP_DEF_RES_NAME:
                             {
                                 // grab member
-                                var SZcCthingy = &settings->m_cTemplateResult;
-                                var pEnd = LucarioEntry;
+                                var nativeString = &settings->m_cTemplateResult;
+                                var pEnd = ansiValue;
 
-                                if( *LucarioEntry != '\0' )
+                                if( *ansiValue != '\0' )
                                 {
                                     do
                                     {
@@ -938,19 +938,19 @@ namespace TesterCicada
                                     } while (*pEnd != '\0');
                                 }
 
-                                var charSize = (int)((sbyte*)pEnd - (sbyte*)LucarioEntry);
+                                var charSize = (int)(pEnd - ansiValue);
 
-                                NativeString.Assign(SZcCthingy, LucarioEntry, (uint)charSize);
+                                NativeString.Assign(nativeString, ansiValue, (uint)charSize);
                                 break;
                             }           // end case 
 
-                            case (int)SetupType.SETUP_DEF_RES_EXP_NAME:
+                            case SetupType.SETUP_DEF_RES_EXP_NAME:
                             {
                                 // grab member
-                                var SZcCthingy = &settings->m_cTemplateResultExperiment;
-                                var pEnd = LucarioEntry;
+                                var nativeString = &settings->m_cTemplateResultExperiment;
+                                var pEnd = ansiValue;
 
-                                if (*LucarioEntry != '\0')
+                                if (*ansiValue != '\0')
                                 {
                                     do
                                     {
@@ -958,20 +958,20 @@ namespace TesterCicada
                                     } while (*pEnd != '\0');
                                 }
 
-                                var charSize = (int)((sbyte*)pEnd - (sbyte*)LucarioEntry);  
+                                var charSize = (int)(pEnd - ansiValue);  
 
-                                NativeString.Assign(SZcCthingy, LucarioEntry, (uint)charSize);
+                                NativeString.Assign(nativeString, ansiValue, (uint)charSize);
                                 break;
 
                             }       // end case
 
-                            case (int)SetupType.SETUP_DEV_NAME:
+                            case SetupType.SETUP_DEV_NAME:
                             {
                                 // grab member
-                                var SZcCthingy = &settings->m_cDevice;
-                                var pEnd = LucarioEntry;
+                                var nativeString = &settings->m_cDevice;
+                                var pEnd = ansiValue;
 
-                                if (*LucarioEntry != '\0')
+                                if (*ansiValue != '\0')
                                 {
                                     do
                                     {
@@ -979,19 +979,19 @@ namespace TesterCicada
                                     } while (*pEnd != '\0');
                                 }
 
-                                var charSize = (int)((sbyte*)pEnd - (sbyte*)LucarioEntry); 
+                                var charSize = (int)(pEnd - ansiValue); 
 
-                                NativeString.Assign(SZcCthingy, LucarioEntry, (uint)charSize);
+                                NativeString.Assign(nativeString, ansiValue, (uint)charSize);
                                 break;
                             }
 
-                            case (int)SetupType.SETUP_DUT_NAME:
+                            case SetupType.SETUP_DUT_NAME:
                             {
                                 // grab member
-                                var SZcCthingy = &settings->m_cDUT;
-                                var pEnd = LucarioEntry;
+                                var nativeString = &settings->m_cDUT;
+                                var pEnd = ansiValue;
 
-                                if (*LucarioEntry != '\0')
+                                if (*ansiValue != '\0')
                                 {
                                     do
                                     {
@@ -999,9 +999,9 @@ namespace TesterCicada
                                     } while (*pEnd != '\0');
                                 }
 
-                                var charSize = (int)((sbyte*)pEnd - (sbyte*)LucarioEntry); 
+                                var charSize = (int)(pEnd - ansiValue); 
 
-                                NativeString.Assign(SZcCthingy, LucarioEntry, (uint)charSize);
+                                NativeString.Assign(nativeString, ansiValue, (uint)charSize);
                                 break;
                             }
 
@@ -1014,8 +1014,7 @@ namespace TesterCicada
 
                         // Frees the global buffer on every path after the allocation, including
                         // the default case; an exception inside Assign would skip this.
-                        IntPtr pHandle = new IntPtr(LucarioEntry);
-                        Marshal.FreeHGlobal(pHandle);
+                        Marshal.FreeHGlobal(stringPtr);
 
                     } // end if( m_pSettings != null )
 
@@ -1037,56 +1036,39 @@ namespace TesterCicada
             SetupTypeInfo[] retArray = new SetupTypeInfo[17]; // count for Cicada options
 
             // The order here is the order the host receives; each entry declares one instance.
-            var mwType = new SetupTypeInfo(SetupType.SETUP_ENUM_MW_TYPE, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[0] = mwType;
+            retArray[0] = new SetupTypeInfo(SetupType.SETUP_ENUM_MW_TYPE, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var mwRel = new SetupTypeInfo(SetupType.SETUP_ENUM_MW_REL, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[1] = mwRel;
+            retArray[1] = new SetupTypeInfo(SetupType.SETUP_ENUM_MW_REL, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var rfType = new SetupTypeInfo(SetupType.SETUP_ENUM_RF_TYPE, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[2] = rfType;
+            retArray[2] = new SetupTypeInfo(SetupType.SETUP_ENUM_RF_TYPE, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var rfRel = new SetupTypeInfo(SetupType.SETUP_ENUM_RF_REL, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[3] = rfRel;
+            retArray[3] = new SetupTypeInfo(SetupType.SETUP_ENUM_RF_REL, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var v3PosNeg = new SetupTypeInfo(SetupType.SETUP_V3_POS_NEG, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[4] = v3PosNeg;
+            retArray[4] = new SetupTypeInfo(SetupType.SETUP_V3_POS_NEG, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var v4PosNeg = new SetupTypeInfo(SetupType.SETUP_V4_POS_NEG, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[5] = v4PosNeg;
+            retArray[5] = new SetupTypeInfo(SetupType.SETUP_V4_POS_NEG, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var afgType = new SetupTypeInfo(SetupType.SETUP_ENUM_AFG_TYPE, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[6] = afgType;
+            retArray[6] = new SetupTypeInfo(SetupType.SETUP_ENUM_AFG_TYPE, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var irPower = new SetupTypeInfo(SetupType.SETUP_ENUM_IR_POWER, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[7] = irPower;
+            retArray[7] = new SetupTypeInfo(SetupType.SETUP_ENUM_IR_POWER, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var irdetPower = new SetupTypeInfo(SetupType.SETUP_ENUM_IR_DET_POWER, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[8] = irdetPower;
+            retArray[8] = new SetupTypeInfo(SetupType.SETUP_ENUM_IR_DET_POWER, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var ledPwr = new SetupTypeInfo(SetupType.SETUP_ENUM_LEDPWR, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
-            retArray[9] = ledPwr;
+            retArray[9] = new SetupTypeInfo(SetupType.SETUP_ENUM_LEDPWR, SetupItemFormat.SETUP_FORMAT_ENUM, 1);
 
-            var comment1 = new SetupTypeInfo(SetupType.SETUP_COMMENT, SetupItemFormat.SETUP_FORMAT_STRING, 1);
-            retArray[10] = comment1;
+            retArray[10] = new SetupTypeInfo(SetupType.SETUP_COMMENT, SetupItemFormat.SETUP_FORMAT_STRING, 1);
 
-            var comment2 = new SetupTypeInfo(SetupType.SETUP_COMMENT2, SetupItemFormat.SETUP_FORMAT_STRING, 1);
-            retArray[11] = comment2;
+            retArray[11] = new SetupTypeInfo(SetupType.SETUP_COMMENT2, SetupItemFormat.SETUP_FORMAT_STRING, 1);
 
-            var comment3 = new SetupTypeInfo(SetupType.SETUP_COMMENT3, SetupItemFormat.SETUP_FORMAT_STRING, 1);
-            retArray[12] = comment3;
+            retArray[12] = new SetupTypeInfo(SetupType.SETUP_COMMENT3, SetupItemFormat.SETUP_FORMAT_STRING, 1);
 
-            var resName = new SetupTypeInfo(SetupType.SETUP_DEF_RES_NAME, SetupItemFormat.SETUP_FORMAT_STRING, 1);
-            retArray[13] = resName;
+            retArray[13] = new SetupTypeInfo(SetupType.SETUP_DEF_RES_NAME, SetupItemFormat.SETUP_FORMAT_STRING, 1);
 
-            var resExpName = new SetupTypeInfo(SetupType.SETUP_DEF_RES_EXP_NAME, SetupItemFormat.SETUP_FORMAT_STRING, 1);
-            retArray[14] = resExpName;
+            retArray[14] = new SetupTypeInfo(SetupType.SETUP_DEF_RES_EXP_NAME, SetupItemFormat.SETUP_FORMAT_STRING, 1);
 
-            var devName = new SetupTypeInfo(SetupType.SETUP_DEV_NAME, SetupItemFormat.SETUP_FORMAT_STRING, 1);
-            retArray[15] = devName;
+            retArray[15] = new SetupTypeInfo(SetupType.SETUP_DEV_NAME, SetupItemFormat.SETUP_FORMAT_STRING, 1);
 
-            var dutName = new SetupTypeInfo(SetupType.SETUP_DUT_NAME, SetupItemFormat.SETUP_FORMAT_STRING, 1);
-            retArray[16] = dutName;
+            retArray[16] = new SetupTypeInfo(SetupType.SETUP_DUT_NAME, SetupItemFormat.SETUP_FORMAT_STRING, 1);
 
             return retArray;
         }
