@@ -139,14 +139,14 @@ namespace TesterCicada
         public virtual int GetRecordCount()
         {
             // First, we try to read the master.sql file
-            string tempPath, path, testerID;
+            string tempPath, path, dirName;
             FileStream Fs = null;
+            List<string> projectDirList = new List<string>();
             List<string> projectNameList = new List<string>();
-            List<string> projectSiteList = new List<string>();
             List<string> lopezIDList = new List<string>();
             List<string> ParentlopezIDList=new List<string>();
             int rowCount, idx;
-            string projDBFile;
+            string name;
             int j;
             SummaryTbl proj;
 
@@ -156,7 +156,7 @@ namespace TesterCicada
             // Resets every import cache before reading. Records already imported through the
             // previous summaries cannot be resolved after this call, and ReadTestRecord returns
             // Retry until a new import group exists.
-            byte[] masterDb = this.ReadMemory(s_basePath + s_masterName, (UpdateUIProgress)null);
+            byte[] masterDb = this.ReadMemory(s_basePath + s_masterName, null);
 
             if (masterDb != null && masterDb.Length != 0)
             {
@@ -192,15 +192,15 @@ namespace TesterCicada
                             master.MoveFirst();
                             for (int n = 0; n < rowCount; n++)
                             {
-                                testerID = master.dirName;
-                                projDBFile = master.name;
+                                dirName = master.dirName;
+                                name = master.name;
                                 // Rows with an empty name are dropped. The four lists are appended
                                 // together so they stay index-aligned; the loops below depend on
                                 // that alignment.
-                                if (!string.IsNullOrEmpty(projDBFile))
+                                if (!string.IsNullOrEmpty(name))
                                 {
-                                    projectSiteList.Add(projDBFile);
-                                    projectNameList.Add(testerID);
+                                    projectNameList.Add(name);
+                                    projectDirList.Add(dirName);
                                     lopezIDList.Add(master.lopezId);
                                     ParentlopezIDList.Add(master.parentLopezId);
                                 }
@@ -220,23 +220,21 @@ namespace TesterCicada
                     File.Delete(tempPath);
                 }
 
-                int projectCount = projectSiteList.Count;
+                int projectCount = projectNameList.Count;
                 for (idx = 0; idx < projectCount; idx++)
                 {
                     // Next, we try to read the project database
-                    projDBFile = s_projName;
-                    path = "/";
-                    testerID = projectNameList[idx];
+                    dirName = projectDirList[idx];
                     // Each project database is stored as <dirName>/project.sql under the projects
                     // root. The directory comes from dirName, not from the display name.
-                    path = s_basePath + testerID + path + projDBFile;
-                    byte[] projDb = this.ReadMemory(path, (UpdateUIProgress)null);
+                    path = s_basePath + dirName + "/" + s_projName;
+                    byte[] projDb = this.ReadMemory(path, null);
 
                     if (projDb != null && projDb.Length != 0)
                     {
-                        double modResultFactor;
-                        int i;
-                        string projectName = projectSiteList[idx];
+                        double lengthM;
+                        int scaleFactor;
+                        string projectName = projectNameList[idx];
                         string siteName = "";
 
                         // A row with a parent id is a site under another project. The project name
@@ -245,14 +243,14 @@ namespace TesterCicada
                         // project and site.
                         if (!string.IsNullOrEmpty(ParentlopezIDList[idx]))
                         {
-                            siteName = projectSiteList[idx];
+                            siteName = projectNameList[idx];
                             // IndexOf finds the first row with that id, so if ids repeat, the
                             // earliest matching row is taken as the parent.
                             j = lopezIDList.IndexOf(ParentlopezIDList[idx]);
-                            if (j >= 0 && j < projectSiteList.Count)
+                            if (j >= 0 && j < projectNameList.Count)
                             {
-                                projectName = projectSiteList[j];
-                                siteName = projectSiteList[idx];
+                                projectName = projectNameList[j];
+                                siteName = projectNameList[idx];
                             }
                         }
 
@@ -290,38 +288,37 @@ namespace TesterCicada
                                         {
                                             string recName = proj.name;
                                             string fname = proj.fileName;
-                                            path = "/";
                                             // The path is relative to the projects root.
                                             // ReadTestRecord prefixes s_basePath to it when it
                                             // looks up the copied file.
-                                            string filepath = projectNameList[idx] + path + fname;
+                                            string filepath = projectDirList[idx] + "/" + fname;
                                             long filesize = proj.fileSize;
                                             long type = proj.type;
                                             long timet = proj.timestamp;
                                             long status = proj.status;
                                             long key = proj.key;
 
-                                            i = (int)proj.lengthScaleFactor;
-                                            modResultFactor = proj.lengthScaledValue;
+                                            scaleFactor = (int)proj.lengthScaleFactor;
+                                            lengthM = proj.lengthScaledValue;
                                             // -2147483647 is the sentinel for "no length"; the
                                             // value becomes NaN, which ReadImportRecInfo later
                                             // marks as NextHigher instead of showing a number.
                                             if ((int)proj.lengthScaledValue == -2147483647)
                                             {
-                                                modResultFactor = double.NaN;
+                                                lengthM = double.NaN;
                                             }
                                             else
                                             {
                                                 // Divides by ten once per unit of scale factor, so a
                                                 // stored 12345 with factor 2 yields 123.45. A zero
                                                 // or negative factor leaves the value unscaled.
-                                                for (int k = 0; k < i && i > 0; k++)
+                                                for (int k = 0; k < scaleFactor && scaleFactor > 0; k++)
                                                 {
-                                                    modResultFactor = modResultFactor / 10;
+                                                    lengthM = lengthM / 10;
                                                 }
                                             }
 
-                                            CicadaSum csum = new CicadaSum(projectName, siteName, recName, (int)type, (int)status, timet, modResultFactor, filepath, filesize, key);
+                                            CicadaSum csum = new CicadaSum(projectName, siteName, recName, (int)type, (int)status, timet, lengthM, filepath, filesize, key);
 
                                             m_cSummaries.Add(csum);
 
@@ -332,7 +329,7 @@ namespace TesterCicada
                             }
                             catch (System.Exception e)
                             {
-                                Log.ExceptionMsg(e, "MantisCom GetRecordCount " + testerID + "/" + s_projName);
+                                Log.ExceptionMsg(e, "MantisCom GetRecordCount " + dirName + "/" + s_projName);
                             }
                             proj.Close();
                             File.Delete(tempPath);
@@ -394,11 +391,9 @@ namespace TesterCicada
                         recInfo.Node606APath.Site = m_cSummaries[i].site;
                     }
 
-                    DateTime tempDate = LwDataDate.Default1970;
                     // timet is seconds since the 1970 base date, e.g. 86400 gives the day after
                     // that base.
-                    DateTime result = tempDate.AddSeconds(m_cSummaries[i].timet);
-                    recInfo.TestDate = result;
+                    recInfo.TestDate = LwDataDate.Default1970.AddSeconds(m_cSummaries[i].timet);
 
                     MeasParam tempLength = new MeasParam();
                     tempLength.Value = m_cSummaries[i].lengthM;
@@ -468,8 +463,7 @@ namespace TesterCicada
                         // with an error.
                         if (fci != null && (fci.m_done == true))
                         {
-                            string desc = "File";
-                            Log.AddContextDetail(m_cSummaries[recordIndex].fileName, desc);
+                            Log.AddContextDetail(m_cSummaries[recordIndex].fileName, "File");
                             byte[] data = fci.m_data;
                             if (data != null && data.Length != 0)
                             {
@@ -486,32 +480,23 @@ namespace TesterCicada
                                     metaData.Project = m_cSummaries[recordIndex].project;
                                     metaData.Site = m_cSummaries[recordIndex].site;
 
-                                    string projectName = metaData.Project;
                                     // Cloud ids are derived from names, not from tester keys, so
                                     // two projects with the same name map to the same cloud
                                     // project id.
-                                    string prefix = "NAME:";
-                                    metaData.CloudProjectID = prefix + projectName;
+                                    metaData.CloudProjectID = "NAME:" + metaData.Project;
 
-                                    string cableID = metaData.RawCableID;
-                                    prefix = "NAME:";
-                                    metaData.CloudResultID = prefix + cableID;
+                                    metaData.CloudResultID = "NAME:" + metaData.RawCableID;
 
-                                    DateTime testDate = metaData.TestDate;
-                                    metaData.ModifiedDateOnCloud = testDate;
+                                    metaData.ModifiedDateOnCloud = metaData.TestDate;
                                 }
-                                long key = (long)m_cSummaries[recordIndex].key;
-                                string project = m_cSummaries[recordIndex].project;
                                 // Records the tester-side key per project for later upload
                                 // bookkeeping.
-                                AddUploadKey(project, key);
+                                AddUploadKey(m_cSummaries[recordIndex].project, m_cSummaries[recordIndex].key);
 
                                 return ImportStatus.Success;
                             }
 
-                            string msg = "Failed to read record.";
-                            string file = m_cSummaries[recordIndex].fileName;
-                            Err.DisplayLater(ErrorID.NetworkFileQueueReadError, ErrSeverity.Error, file, msg);
+                            Err.DisplayLater(ErrorID.NetworkFileQueueReadError, ErrSeverity.Error, m_cSummaries[recordIndex].fileName, "Failed to read record.");
                             return ImportStatus.Skipped;
                         }
 
@@ -610,7 +595,7 @@ namespace TesterCicada
                     {
                         if (this.SendCommand("fbdump >/tmp/sd.ppm") != null)
                         {
-                            ret = ReadMemory("/tmp/sd.ppm", (UpdateUIProgress)null);
+                            ret = ReadMemory("/tmp/sd.ppm", null);
                             if (ret == null)
                             {
                                 Log.ErrMsg("failed reading image file");
@@ -797,8 +782,8 @@ namespace TesterCicada
                     {
                         // Writes one id per line with UTF-8 encoding, newline terminated.
                         string idData = cblIdList.cableIDs[i] + "\n";
-                        byte[] data1 = Encoding.UTF8.GetBytes(idData);
-                        theStream.Write(data1, 0, data1.Length);
+                        byte[] idBytes = Encoding.UTF8.GetBytes(idData);
+                        theStream.Write(idBytes, 0, idBytes.Length);
                     }
                     LockScreen(true);
                     Thread.Sleep(500);
@@ -837,7 +822,7 @@ namespace TesterCicada
                     Log.ErrMsg("Failed to write cable ids");
                 }
 
-                return (rv == true);
+                return rv;
             }
             finally
             {
@@ -873,7 +858,6 @@ namespace TesterCicada
             string buffreply;
             List<string> list = null;
             string[] names = null;
-            string str;
 
             buffreply = this.SendCommand("smgetlf");
             if (!string.IsNullOrEmpty(buffreply))
@@ -909,8 +893,7 @@ namespace TesterCicada
                     names = new string[list.Count];
                     for (i = 0; i < list.Count; i++)
                     {
-                        str = list[i];
-                        names[i] = str;
+                        names[i] = list[i];
                     }
                 }
             }
@@ -1011,17 +994,16 @@ namespace TesterCicada
                 {
                     if (item != null)
                     {
-                        byte[] temp = item.m_data;
-                        if (temp != null && temp.Length > 0)
+                        byte[] data = item.m_data;
+                        if (data != null && data.Length > 0)
                         {
-                            string str = item.m_path;
+                            string entryName = item.m_path;
                             // The directory prefixes are stripped so entries sit at the zip root,
                             // e.g. /var/log/messages becomes messages.
-                            str = str.Replace("/var/log/", "");
-                            str = str.Replace("/tmp/", "");
-                            ZipEntry entry = new ZipEntry(str);
+                            entryName = entryName.Replace("/var/log/", "");
+                            entryName = entryName.Replace("/tmp/", "");
+                            ZipEntry entry = new ZipEntry(entryName);
                             zipStream.PutNextEntry(entry);
-                            byte[] data = item.m_data;
                             zipStream.Write(data, 0, data.Length);
                         }
                     }
@@ -1166,7 +1148,7 @@ namespace TesterCicada
         public virtual List<string> GetProjectNames()
         {
             string tempPath, projectName;
-            byte[] masterDBFile = this.ReadMemory(s_basePath + s_masterName, (UpdateUIProgress)null);
+            byte[] masterDBFile = this.ReadMemory(s_basePath + s_masterName, null);
             FileStream Fs = null;
             int i, rowCount;
             List <string> projNameList=new List<string>();
@@ -1244,14 +1226,10 @@ namespace TesterCicada
             // 2024. Non-digits or an invalid date throw.
             if(!string.IsNullOrEmpty(strDate) && strDate.Length > 8)
             {
-                string temp = strDate.Substring(0,4);
-                string temp2=strDate.Substring(4,2);
-                string temp3=strDate.Substring(6,2);
-                int year = int.Parse(temp);
-                int month = int.Parse(temp2);
-                int day = int.Parse(temp3);
-                DateTime newDate = new DateTime(year, month, day);
-                return newDate;
+                int year = int.Parse(strDate.Substring(0,4));
+                int month = int.Parse(strDate.Substring(4,2));
+                int day = int.Parse(strDate.Substring(6,2));
+                return new DateTime(year, month, day);
             }
             return DateTime.MinValue;
         }
@@ -1262,9 +1240,9 @@ namespace TesterCicada
         /// here. base.Dispose(true) runs inside finally so it always executes.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 try
                 {
