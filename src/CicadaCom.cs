@@ -191,7 +191,7 @@ namespace TesterCicada
 			timeMs = 100;
 			// The link-local root can be set through TESTER_IP_ROOT, e.g. "127.0.0." for a local test.
 			ipRoot = Environment.GetEnvironmentVariable("TESTER_IP_ROOT") ?? "169.254.222.";
-			int romRootNumber = 2;
+			int firstRootNumber = 2;
 			TesterConnectInfo[] tsArray = new TesterConnectInfo[maximumTS];
 			// search valid IP addresses in the link-local range
 			if (m_ipAddresses == null) {
@@ -211,7 +211,7 @@ namespace TesterCicada
 				for (n = 0; n < numberPings; n++) {
 					// Candidate hosts are ipRoot plus 2, 10, 18, 26 and 34, which is 2 + n * 8 for
 					// n = 0 to 4.
-					int rootNumber = romRootNumber + n * 8;
+					int rootNumber = firstRootNumber + n * 8;
 					ipAddress = ipRoot + rootNumber;
 					// The known IP was already pinged above, so it is skipped to avoid adding it
 					// twice.
@@ -316,7 +316,7 @@ namespace TesterCicada
 												}
 											}
 											tsArray[tsIndex].Model = m;
-											tsArray[tsIndex].Main = (!string.IsNullOrEmpty(config) && config == "main") ? true : false;
+											tsArray[tsIndex].Main = !string.IsNullOrEmpty(config) && config == "main";
 											tsArray[tsIndex].SoftwareVersion = updateDate;
 											tsIndex += 1;
 										}
@@ -404,7 +404,7 @@ namespace TesterCicada
 							try {
 								// Output left in the shell from earlier commands is read and
 								// dropped first, so the reply contains only this command's output.
-								string discardedOutput = m_shell.ReadAll();
+								m_shell.ReadAll();
 								m_shell.SendCommand(command);
 								reply = m_shell.ReadAll();
 							} catch (SocketException e) {
@@ -431,7 +431,7 @@ namespace TesterCicada
 						const  int maxRetries = 2;
 						for (var retry = 0; retry < maxRetries && reply == null; retry++) {
 							try {
-								string discardedOutput = m_shell.ReadAll();
+								m_shell.ReadAll();
 								m_shell.SendCommand(command);
 								// Only the first reply line is read. This method also does not
 								// check m_shell for null, unlike SendCwizCmd.
@@ -584,10 +584,8 @@ namespace TesterCicada
 						dirArray = new dirEntry[fileDirList.Count];
 						for (int t = 0; t < fileDirList.Count; t++) {
 							dirArray[t] = new dirEntry();
-							string fileName = fileDirList[t];
-							dirArray[t].name = fileName;
-							int size = fileSizeList[t];
-							dirArray[t].fileSize = size;
+							dirArray[t].name = fileDirList[t];
+							dirArray[t].fileSize = fileSizeList[t];
 						}
 					}
 				}
@@ -604,11 +602,7 @@ namespace TesterCicada
 		{
 			if (m_connected) {
 				if (!string.IsNullOrEmpty(filePath)) {
-					string retStr;
-					string cmd;
-					const string suffix = "\"";
-					cmd = "rm \"" + EscapeShellPath(filePath);
-					retStr = SendCwizCmd(cmd + suffix);
+					string retStr = SendCwizCmd("rm \"" + EscapeShellPath(filePath) + "\"");
 					// Success is an empty reply, since rm and mkdir print nothing when they
 					// succeed.
 					if (retStr != null && retStr.Length == 0) return true;
@@ -626,11 +620,7 @@ namespace TesterCicada
 		{
 			if (m_connected) {
 				if (!string.IsNullOrEmpty(folderPath)) {
-					string retStr;
-					string cmd;
-					const string suffix = "\"";
-					cmd = "mkdir \"" + EscapeShellPath(folderPath);
-					retStr = SendCwizCmd(cmd + suffix);
+					string retStr = SendCwizCmd("mkdir \"" + EscapeShellPath(folderPath) + "\"");
 					if (retStr != null && retStr.Length == 0) return true;
 				}
 			}
@@ -676,7 +666,6 @@ namespace TesterCicada
 		{
 			string path = null;
 			bool writeSuccess = false;
-			Exception excep = null;
 			if (CheckScp() && ms != null && ms.Length > 0 && !string.IsNullOrEmpty(dstFile)) {
 				StartContext("Cicada: WriteMemory to tester");
 				try {
@@ -684,7 +673,6 @@ namespace TesterCicada
 					// PutFile so progress can be reported during the transfer. The cast to int
 					// assumes the data is under 2 GB.
 					m_writeSize = (int)ms.Length;
-					path = null;
 					// A non-empty m_pinCode is prefixed directly to the tester path, with no
 					// separator added.
 					if (!string.IsNullOrEmpty(m_pinCode)) {
@@ -700,7 +688,6 @@ namespace TesterCicada
 					writeSuccess = true;
 				} catch (Exception e) {
 					// Output debug for connection probleme
-					excep = e;
 					// After a failed write the SSH session is dropped and the clients are
 					// discarded. The next CheckScp then reconnects and rebuilds them.
 					Ssh ssh = m_ssh;
@@ -710,8 +697,7 @@ namespace TesterCicada
 					m_scp[0] = null;
 					m_scp = null;
 					string context = string.Format("DestinationFile={0}", dstFile);
-					string msg = excep.Message;
-					ErrMsg("SCP exception: " + msg, context);
+					ErrMsg("SCP exception: " + e.Message, context);
 				} finally {
 					EndContext();
 				}
@@ -757,14 +743,12 @@ namespace TesterCicada
 			string path = null;
 			MemoryStream memoryStream = null;
 			byte[] data = null;
-			Exception excep = null;
 			if (!string.IsNullOrEmpty(srcFile)) {
 				StartContext("Cicada: ReadMemory from tester");
 				try {
 					if (CheckScp()) {
 						m_writeSize = 0;
 						m_updateProgress = progressUI;
-						path = null;
 						if (!string.IsNullOrEmpty(m_pinCode)) {
 							path = m_pinCode + srcFile;
 						} else {
@@ -793,13 +777,11 @@ namespace TesterCicada
 						return null;
 					}
 				} catch (Exception e) {
-					excep = e;
 					// Clearing m_scp makes the next CheckScp create fresh clients.
 					m_scp = null;
 					data = null;
 					string context = string.Format("SourceFile={0}", srcFile);
-					string msg = excep.Message;
-					ErrMsg("SCP exception: " + msg, context);
+					ErrMsg("SCP exception: " + e.Message, context);
 				} finally {
 					EndContext();
 				}
@@ -839,8 +821,7 @@ namespace TesterCicada
 								// The rest of the group is still tried, so GroupFinished can still
 								// report completion.
 								if (!CheckScp()) {
-									string mc = fileGroup.m_fileList[i].m_path;
-									string context = string.Format("SourceFile={0}", mc);
+									string context = string.Format("SourceFile={0}", fileGroup.m_fileList[i].m_path);
 									ErrMsg("Failed to reconnect before file read", context);
 									fileGroup.m_fileList[i].m_data = null;
 									fileGroup.m_fileList[i].m_done = true;
@@ -849,10 +830,8 @@ namespace TesterCicada
 								MemoryStream memoryStream = new MemoryStream();
 								fileGroup.m_fileList[i].m_stream = memoryStream;
 								try {
-									path = null;
 									if (!string.IsNullOrEmpty(m_pinCode)) {
-										string it = fileGroup.m_fileList[i].m_path;
-										path = m_pinCode + it;
+										path = m_pinCode + fileGroup.m_fileList[i].m_path;
 									} else {
 										path = fileGroup.m_fileList[i].m_path;
 									}
@@ -864,10 +843,8 @@ namespace TesterCicada
 										fileGroup.m_fileList[i].m_stream.Close();
 									}
 								} catch (ScpException e) {
-									string fi = fileGroup.m_fileList[i].m_path;
-									string context = string.Format("SourceFile={0}", fi);
-									string msg = e.Message;
-									ErrMsg("SCP exception: " + msg, context);
+									string context = string.Format("SourceFile={0}", fileGroup.m_fileList[i].m_path);
+									ErrMsg("SCP exception: " + e.Message, context);
 									fileGroup.m_fileList[i].m_data = null;
 									fileGroup.m_fileList[i].m_done = true;
 								}
@@ -901,10 +878,9 @@ namespace TesterCicada
 				if (n > 0) {
 					sInfo = sInfo.Substring(0, n + 1);
 				}
-				var tp = typeof(sysinfo);
 				sysinfo si = null;
 				try {
-					si = (sysinfo)Newtonsoft.Json.JsonConvert.DeserializeObject(sInfo, tp);
+					si = (sysinfo)Newtonsoft.Json.JsonConvert.DeserializeObject(sInfo, typeof(sysinfo));
 				} catch (Exception e) {
 					ExceptionMsg(e, "CicadaCom GetSysinfo");
 				}
