@@ -65,23 +65,17 @@ namespace TesterCicada
         {
 
             // The name passed to each parameter is its column name.
-            var key = new SQLiteParameter(DbType.Int64, "key");
-            m_items[0] = key;
+            m_items[0] = new SQLiteParameter(DbType.Int64, "key");
 
-            var type = new SQLiteParameter(DbType.Int64, "type");
-            m_items[1] = type;
+            m_items[1] = new SQLiteParameter(DbType.Int64, "type");
 
-            var name = new SQLiteParameter(DbType.AnsiString, "name");
-            m_items[2] = name;
+            m_items[2] = new SQLiteParameter(DbType.AnsiString, "name");
 
-            var maxFreq = new SQLiteParameter(DbType.Int64, "maxFreq");
-            m_items[3] = maxFreq;
+            m_items[3] = new SQLiteParameter(DbType.Int64, "maxFreq");
 
-            var @object = new SQLiteParameter(DbType.Binary, "object");
-            m_items[4] = @object;
+            m_items[4] = new SQLiteParameter(DbType.Binary, "object");
 
-            var origSize = new SQLiteParameter(DbType.Int64, "origSize");
-            m_items[5] = origSize;
+            m_items[5] = new SQLiteParameter(DbType.Int64, "origSize");
         }
 
     }

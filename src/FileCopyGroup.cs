@@ -16,8 +16,7 @@ namespace TesterCicada
             {
                 m_fileList = new List<FileCopyInfo>();
             }
-            FileCopyInfo ci = new FileCopyInfo(path);
-            m_fileList.Add(ci);
+            m_fileList.Add(new FileCopyInfo(path));
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace TesterCicada
         /// </summary>
         public List<Int64> GetKeys()
         {
-            return m_importKeys as List<Int64>;
+            return m_importKeys;
         }
     }
 }

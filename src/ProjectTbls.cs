@@ -140,27 +140,17 @@ namespace TesterCicada
         /// </summary>
         protected override void SetTbl()
         {
-            SQLiteParameter lengthScaleFactorParam, lengthScaledValueParam, fileNameParam, fileSizeParam, statusParam, nameParam, typeParam, timestampParam;
-            SQLiteParameter keyParam = new SQLiteParameter(System.Data.DbType.Int64, "key");
-            this.m_items[0] = keyParam;
-            timestampParam = new SQLiteParameter(System.Data.DbType.Int64, "timestamp");
-            this.m_items[1] = timestampParam;
-            typeParam = new SQLiteParameter(System.Data.DbType.Int64, "type");
-            this.m_items[2] = typeParam;
+            this.m_items[0] = new SQLiteParameter(System.Data.DbType.Int64, "key");
+            this.m_items[1] = new SQLiteParameter(System.Data.DbType.Int64, "timestamp");
+            this.m_items[2] = new SQLiteParameter(System.Data.DbType.Int64, "type");
             // Text columns use AnsiString while numeric columns use Int64, matching the string and
             // long casts in the accessors.
-            nameParam = new SQLiteParameter(System.Data.DbType.AnsiString, "name");
-            this.m_items[3] = nameParam;
-            statusParam = new SQLiteParameter(System.Data.DbType.Int64, "status");
-            this.m_items[4] = statusParam;
-            fileSizeParam = new SQLiteParameter(System.Data.DbType.Int64, "fileSize");
-            this.m_items[5] = fileSizeParam;
-            fileNameParam = new SQLiteParameter(System.Data.DbType.AnsiString, "fileName");
-            this.m_items[6] = fileNameParam;
-            lengthScaledValueParam = new SQLiteParameter(System.Data.DbType.Int64, "lengthScaledValue");
-            this.m_items[7] = lengthScaledValueParam;
-            lengthScaleFactorParam = new SQLiteParameter(System.Data.DbType.Int64, "lengthScaleFactor");
-            this.m_items[8] = lengthScaleFactorParam;
+            this.m_items[3] = new SQLiteParameter(System.Data.DbType.AnsiString, "name");
+            this.m_items[4] = new SQLiteParameter(System.Data.DbType.Int64, "status");
+            this.m_items[5] = new SQLiteParameter(System.Data.DbType.Int64, "fileSize");
+            this.m_items[6] = new SQLiteParameter(System.Data.DbType.AnsiString, "fileName");
+            this.m_items[7] = new SQLiteParameter(System.Data.DbType.Int64, "lengthScaledValue");
+            this.m_items[8] = new SQLiteParameter(System.Data.DbType.Int64, "lengthScaleFactor");
         }
     }
 
@@ -227,15 +217,10 @@ namespace TesterCicada
 
         protected override void SetTbl()
         {
-            SQLiteParameter parentLopezIdParam, lopezIdParam, dirNameParam;
-            SQLiteParameter nameParam = new SQLiteParameter(System.Data.DbType.AnsiString, "name");
-            this.m_items[0] = nameParam;
-            dirNameParam = new SQLiteParameter(System.Data.DbType.AnsiString, "dirName");
-            this.m_items[1] = dirNameParam;
-            lopezIdParam = new SQLiteParameter(System.Data.DbType.AnsiString, "lopezId");
-            this.m_items[2] = lopezIdParam;
-            parentLopezIdParam = new SQLiteParameter(System.Data.DbType.AnsiString, "parentLopezId");
-            this.m_items[3] = parentLopezIdParam;
+            this.m_items[0] = new SQLiteParameter(System.Data.DbType.AnsiString, "name");
+            this.m_items[1] = new SQLiteParameter(System.Data.DbType.AnsiString, "dirName");
+            this.m_items[2] = new SQLiteParameter(System.Data.DbType.AnsiString, "lopezId");
+            this.m_items[3] = new SQLiteParameter(System.Data.DbType.AnsiString, "parentLopezId");
         }
     }
 }
