@@ -51,7 +51,7 @@ namespace TesterCicada
                 {
                     Cicada.FiberLimit* ptr = this.m_pMantisFibLim;
                     NativeModule.DestroyFiberLimit(ptr);
-                    NativeModule.delete((void*)ptr, 0xac);
+                    NativeModule.delete(ptr, 0xac);
                 }
                 this.m_pMantisFibLim = null;
             }
@@ -129,18 +129,18 @@ namespace TesterCicada
         /// </summary>
         public override OtdrWavelengthLimit GetOtdrWavelengthLimit(int wavelength)
         {
-            int num = 0;
+            int index = 0;
             if (0 < this.m_wlLimits.Count)
             {
-                while (this.m_wlLimits[num] == null || this.m_wlLimits[num].Wavelength() != wavelength)
+                while (this.m_wlLimits[index] == null || this.m_wlLimits[index].Wavelength() != wavelength)
                 {
-                    num++;
-                    if (num >= this.m_wlLimits.Count)
+                    index++;
+                    if (index >= this.m_wlLimits.Count)
                     {
                         return null;
                     }
                 }
-                return this.m_wlLimits[num];
+                return this.m_wlLimits[index];
             }
             return null;
         }
@@ -150,9 +150,9 @@ namespace TesterCicada
         /// native release.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 this.Destroy();
                 return;

@@ -238,7 +238,7 @@ internal partial class Module1
     /// the result is 0. Characters other than digits between the 'V' and the dot make double.Parse
     /// throw.
     /// </summary>
-    internal static double getFirmwarVerion(string input)
+    internal static double GetFirmwareVersion(string input)
     {
         int versionIndex = input.IndexOf('V');
         if (versionIndex != -1)

@@ -99,7 +99,7 @@ namespace TesterCicada
                     pinForm.Controls.Add(errorLabel);
                 }
                 
-                // First declare the TextBox which is used in FileShowPin lambda
+                // First declare the TextBox which is used in showPinCheckBox lambda
                 TextBox textBox = new TextBox();
                 textBox.Location = new System.Drawing.Point(20, 40);
                 textBox.Width = 240;
@@ -110,20 +110,20 @@ namespace TesterCicada
                 pinForm.Controls.Add(textBox);
                 
                 // Show PIN checkbox  
-                CheckBox FileShowPin = new CheckBox();
-                FileShowPin.Text = "Show PIN";
-                FileShowPin.Location = new System.Drawing.Point(20, 70);
-                FileShowPin.AutoSize = true;
+                CheckBox showPinCheckBox = new CheckBox();
+                showPinCheckBox.Text = "Show PIN";
+                showPinCheckBox.Location = new System.Drawing.Point(20, 70);
+                showPinCheckBox.AutoSize = true;
                 // The box is reached through Tag, so the handler needs only the sender.
-                FileShowPin.Tag = textBox;
-                FileShowPin.CheckedChanged += (sender, e) => 
+                showPinCheckBox.Tag = textBox;
+                showPinCheckBox.CheckedChanged += (sender, e) => 
                 {
                     CheckBox chk = (CheckBox)sender;
                     TextBox tb = (TextBox)chk.Tag;
                     // A null PasswordChar shows the text as typed.
                     tb.PasswordChar = chk.Checked ? '\0' : '*';
                 };
-                pinForm.Controls.Add(FileShowPin);
+                pinForm.Controls.Add(showPinCheckBox);
                 
                 // OK button
                 Button okButton = new Button();
@@ -178,8 +178,7 @@ namespace TesterCicada
                     if (Module1.IsValidPin(enteredPin))
                     {
                         // Validate PIN
-                        string CorrectPin = StringConstants.VALID_PIN;
-                        if (enteredPin == CorrectPin)
+                        if (enteredPin == StringConstants.VALID_PIN)
                         {
                             // Correct PIN - authenticate and reset counter
                             pinVerified = true;
